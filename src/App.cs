@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 
 namespace LockSee
@@ -36,6 +38,7 @@ namespace LockSee
             var indicator = new IndicatorWindow(settings.Ratio);
             indicator.PositionChanged += r => { settings.Ratio = r; settings.Save(Settings.DefaultPath); };
             indicator.ToggleRequested += Native.PressKey;
+            indicator.MenuRequested += delegate { ShowMenu(app, indicator); };
 
             // The indicator never takes focus, so the locks are polled to follow keys pressed in
             // any program.
@@ -65,6 +68,43 @@ namespace LockSee
                 settings.Save(Settings.DefaultPath);
             }
             app.Run();
+        }
+
+        private static void ShowMenu(Application app, IndicatorWindow indicator)
+        {
+            var menu = new ContextMenu { PlacementTarget = indicator.Anchor, Placement = PlacementMode.Left };
+            AddItem(menu, "Reset position", indicator.ResetPosition);
+            // Starting LockSee again brings a hidden capsule back through the reveal event.
+            AddItem(menu, "Hide", () => indicator.SetShown(false, true));
+            AddItem(menu, "About LockSee", ShowAbout);
+            AddItem(menu, "Quit LockSee", () => AskQuit(app));
+            menu.IsOpen = true;
+        }
+
+        private static void AddItem(ContextMenu menu, string header, Action action)
+        {
+            var item = new MenuItem { Header = header };
+            item.Click += delegate { action(); };
+            menu.Items.Add(item);
+        }
+
+        private static void ShowAbout()
+        {
+            var card = new CardWindow("About LockSee", false) { CloseOnDeactivate = true };
+            card.SetText("LockSee", "Version " + typeof(App).Assembly.GetName().Version,
+                "Shows whether Caps Lock and Num Lock are on, at the right edge of the screen.", null);
+            card.AddButtons(null, "OK", false);
+            card.Show();
+        }
+
+        // Only the Quit button ends the program; Cancel, Enter and Escape leave it running.
+        private static void AskQuit(Application app)
+        {
+            var card = new CardWindow("Quit LockSee", true);
+            card.SetText("Quit LockSee?", null, "The lights leave the screen until LockSee is started again.", null);
+            card.AddButtons("Cancel", "Quit", true);
+            card.Closed += delegate { if (card.Confirmed) app.Shutdown(); };
+            card.Show();
         }
     }
 }
