@@ -198,18 +198,20 @@ namespace LockSee
         {
             try
             {
-                var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("LockSee.icon.png");
-                if (s == null) { return null; }
-                var img = new System.Windows.Media.Imaging.BitmapImage();
-                img.BeginInit();
-                img.StreamSource = s;
-                // OnLoad reads the whole stream during EndInit, so the image no longer depends on
-                // it afterwards.
-                img.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-                img.EndInit();
-                // Frozen so the image can be shared and used safely across threads.
-                img.Freeze();
-                return img;
+                using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("LockSee.icon.png"))
+                {
+                    if (s == null) { return null; }
+                    var img = new System.Windows.Media.Imaging.BitmapImage();
+                    img.BeginInit();
+                    img.StreamSource = s;
+                    // OnLoad reads the whole stream during EndInit, so the image no longer depends on
+                    // it afterwards.
+                    img.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                    img.EndInit();
+                    // Frozen so the image can be shared and used safely across threads.
+                    img.Freeze();
+                    return img;
+                }
             }
             catch (Exception e) { Log.Write(e); return null; }
         }
