@@ -42,7 +42,7 @@ namespace LockSee
         private readonly DispatcherTimer welcomeTimer = new DispatcherTimer();
         private readonly DispatcherTimer gestureTimer = new DispatcherTimer(DispatcherPriority.Input);
 
-        private nint hwnd;
+        private IntPtr hwnd;
         /// <summary>
         /// The ratio runs from 0 at the top of the work area to 1 at the bottom, and refers to the
         /// window centre.
@@ -165,7 +165,7 @@ namespace LockSee
         }
 
         public FrameworkElement Anchor { get { return capsule; } }
-        public nint Handle { get { return hwnd; } }
+        public IntPtr Handle { get { return hwnd; } }
 
         public void SetStates(bool capsOn, bool numOn, bool animate)
         {
