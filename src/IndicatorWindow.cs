@@ -68,8 +68,8 @@ namespace LockSee
             Topmost = true;
             Focusable = false;
             WindowStartupLocation = WindowStartupLocation.Manual;
-            Width = 280;
-            Height = 116;
+            Width = CapW + BubbleRoom;
+            Height = CapH + 2 * Shadow;
             UseLayoutRounding = true;
             SnapsToDevicePixels = true;
             TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
